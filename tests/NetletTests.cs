@@ -1,0 +1,117 @@
+using System;
+using System.IO;
+using System.Xml;
+using Microsoft.Win32;
+using Xunit;
+
+namespace NAst.Tests
+{
+  public class NetletTests : AssistantFixture
+  {
+    const string NotConnected = "<IsConnected value=\"false\"/>";
+
+    [Fact]
+    public void CopyFilesCopiesTheMatchingFilesAndDisconnectRemovesOnlyThem()
+    {
+      string source = Folder("source"), destination = Folder("destination");
+      File.WriteAllText(Path.Combine(source, "a.txt"), "a");
+      File.WriteAllText(Path.Combine(source, "b.log"), "b");
+      File.WriteAllText(Path.Combine(destination, "mine.txt"), "m");
+      Environment.SetEnvironmentVariable("NAST_SOURCE", source);
+
+      Start(Config("<CopyFiles sourceFolder=\"%NAST_SOURCE%\" destinationFolder=\"" + destination + "\" searchPattern=\"*.txt\"/>"));
+      Assert.True(File.Exists(Path.Combine(destination, "a.txt")));
+      Assert.False(File.Exists(Path.Combine(destination, "b.log")));
+
+      NAst.Common.NetworkAwareAssistant.Change(null);
+      Assert.False(File.Exists(Path.Combine(destination, "a.txt")));
+      Assert.True(File.Exists(Path.Combine(destination, "mine.txt")));
+    }
+
+    [Fact]
+    public void CopyFilesRemovesTheFolderItCreatedAfterARestart()
+    {
+      File.WriteAllText(Path.Combine(Folder("source"), "a.txt"), "a");
+      Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(Root, "desktop"));
+      string copyFiles = "<CopyFiles sourceFolder=\"" + Path.Combine(Root, "source") + "\" destinationFolder=\"%DESKTOP%\\docs\"/>";
+
+      Start(Config(copyFiles));
+      Assert.True(File.Exists(Path.Combine(Root, "desktop", "docs", "a.txt")));
+
+      // The restart finds no configuration whose tests pass, and undoes the saved one.
+      Start(Config(copyFiles, NotConnected));
+      Assert.Null(Active);
+      Assert.Empty(Errors);
+      Assert.False(Directory.Exists(Path.Combine(Root, "desktop", "docs")));
+    }
+
+    [Fact]
+    public void IEProxySetsOrClearsTheProxyAndRestoresIt()
+    {
+      SetProxy(0, "old.test:3128");
+      Start(Config("<IEProxy proxy=\"proxy.test:8080\"/>"));
+      AssertProxy(1, "proxy.test:8080");
+
+      Start(Config("<IEProxy proxy=\"proxy.test:8080\"/>", NotConnected));
+      AssertProxy(0, "old.test:3128");
+
+      SetProxy(1, "old.test:3128");
+      Start(Config("<IEProxy proxy=\"proxy.test:8080\" disable=\"yes\"/>"));
+      AssertProxy(0, "");
+
+      NAst.Common.NetworkAwareAssistant.Change(null);
+      AssertProxy(1, "old.test:3128");
+    }
+
+    // Windows always has this key; Mono's registry has it once created. A handle is opened for each
+    // use, as Mono's keys do not see what another handle wrote and closed.
+    const string InternetSettings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
+
+    static void SetProxy(int enable, string server)
+    {
+      using (RegistryKey key = Registry.CurrentUser.CreateSubKey(InternetSettings))
+      {
+        key.SetValue("ProxyEnable", enable);
+        key.SetValue("ProxyServer", server);
+      }
+    }
+
+    static void AssertProxy(int enable, string server)
+    {
+      using (RegistryKey key = Registry.CurrentUser.OpenSubKey(InternetSettings))
+      {
+        Assert.Equal(enable, key.GetValue("ProxyEnable"));
+        Assert.Equal(server, key.GetValue("ProxyServer"));
+      }
+    }
+
+    [Fact]
+    public void OpenFirewallPortRejectsABadPortOrProtocol()
+    {
+      foreach (string attributes in new[] { "port=\"http\" protocol=\"tcp\"", "port=\"80\"", "port=\"80\" protocol=\"icmp\"" })
+      {
+        Assert.Throws<ArgumentException>(() => Start(Config("<OpenFirewallPort " + attributes + "/>")));
+      }
+    }
+
+    [Fact]
+    public void OpenFirewallPortOpensNothingHereAndSavesItsState()
+    {
+      string openPort = "<OpenFirewallPort port=\"8080\" protocol=\"UDP\"/>";
+      Start(Config(openPort));
+      Assert.Equal("c", Active.Name);
+      Assert.Empty(Errors);
+
+      XmlDocument state = new XmlDocument();
+      state.Load(Path.Combine(Root, "data", "NetworkAwareAssistant", "CurrentState.dat"));
+      XmlElement saved = (XmlElement)state.SelectSingleNode("/CurrentState[@activeConfiguration='c']/OpenFirewallPort");
+      Assert.Equal("8080", saved.GetAttribute("port"));
+      Assert.Equal("udp", saved.GetAttribute("protocol"));
+      Assert.Equal("False", saved.GetAttribute("hasBeenOpened"));
+
+      // Loaded after a restart, a port it never opened is not removed.
+      Start(Config(openPort, NotConnected));
+      Assert.Empty(Errors);
+    }
+  }
+}
