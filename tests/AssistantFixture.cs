@@ -19,6 +19,8 @@ namespace NAst.Tests
     protected readonly string Root;
     protected readonly List<NAAExceptionEventArgs> Errors = new List<NAAExceptionEventArgs>();
     protected NetworkConfiguration Active;
+    protected int Changes;
+    protected const string NotConnected = "<IsConnected value=\"false\"/>";
 
     protected AssistantFixture()
     {
@@ -32,16 +34,14 @@ namespace NAst.Tests
     }
 
     void OnExceptionsRaised(object sender, NAAExceptionEventArgs e) { Errors.Add(e); }
-    void OnConfigurationChanged(object sender, NAAConfigurationChangeEventArgs e) { Active = e.ActiveConfiguration; }
+    void OnConfigurationChanged(object sender, NAAConfigurationChangeEventArgs e) { Active = e.ActiveConfiguration; Changes++; }
 
     /// <summary>
-    /// Writes the config file under LocalApplicationData and starts the assistant.
+    /// Writes the config file into the working directory and starts the assistant.
     /// </summary>
     protected void Start(string configurations, string assemblies = "<Add name=\"NAstNetlets\"/>")
     {
-      string folder = Path.Combine(Root, "data", "NetworkAwareAssistant");
-      Directory.CreateDirectory(folder);
-      File.WriteAllText(Path.Combine(folder, "NetworkAwareAssistant.xml"),
+      File.WriteAllText(Path.Combine(Root, "NetworkAwareAssistant.xml"),
         "<Config><Assemblies>" + assemblies + "</Assemblies>" + configurations + "</Config>");
       NetworkAwareAssistant.Initialize();
     }
@@ -56,11 +56,11 @@ namespace NAst.Tests
     }
 
     /// <summary>
-    /// One configuration "c" with the given netlets and tests.
+    /// One configuration, named "c" unless given a name, with the given netlets and tests.
     /// </summary>
-    protected static string Config(string netlets, string tests = "")
+    protected static string Config(string netlets, string tests = "", string name = "c")
     {
-      return "<NetworkConfiguration name=\"c\"><Tests>" + tests + "</Tests><Netlets>" + netlets + "</Netlets></NetworkConfiguration>";
+      return "<NetworkConfiguration name=\"" + name + "\"><Tests>" + tests + "</Tests><Netlets>" + netlets + "</Netlets></NetworkConfiguration>";
     }
 
     protected string Folder(string name)

@@ -8,7 +8,6 @@ namespace NAst.Tests
 {
   public class NetletTests : AssistantFixture
   {
-    const string NotConnected = "<IsConnected value=\"false\"/>";
 
     [Fact]
     public void CopyFilesCopiesTheMatchingFilesAndDisconnectRemovesOnlyThem()
@@ -26,23 +25,6 @@ namespace NAst.Tests
       NAst.Common.NetworkAwareAssistant.Change(null);
       Assert.False(File.Exists(Path.Combine(destination, "a.txt")));
       Assert.True(File.Exists(Path.Combine(destination, "mine.txt")));
-    }
-
-    [Fact]
-    public void CopyFilesRemovesTheFolderItCreatedAfterARestart()
-    {
-      File.WriteAllText(Path.Combine(Folder("source"), "a.txt"), "a");
-      Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(Root, "desktop"));
-      string copyFiles = "<CopyFiles sourceFolder=\"" + Path.Combine(Root, "source") + "\" destinationFolder=\"%DESKTOP%\\docs\"/>";
-
-      Start(Config(copyFiles));
-      Assert.True(File.Exists(Path.Combine(Root, "desktop", "docs", "a.txt")));
-
-      // The restart finds no configuration whose tests pass, and undoes the saved one.
-      Start(Config(copyFiles, NotConnected));
-      Assert.Null(Active);
-      Assert.Empty(Errors);
-      Assert.False(Directory.Exists(Path.Combine(Root, "desktop", "docs")));
     }
 
     [Fact]

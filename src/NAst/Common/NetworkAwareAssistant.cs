@@ -246,6 +246,7 @@ namespace NAst.Common
         _currentConfig.Save(elmState);
       }
 
+      Directory.CreateDirectory(Path.GetDirectoryName(saveName));
       doc.Save(saveName);
 
     }
@@ -278,9 +279,6 @@ namespace NAst.Common
       {
         OnExceptionsRaised("Errors while changing configuration", ex);
       }
-      // State is saved even after an error, so the file always reflects the current active
-      // configuration.
-      SaveState();
     }
 
     /// <summary>
@@ -315,6 +313,9 @@ namespace NAst.Common
       {
         exceptions.Add(ex);
       }
+      // State is saved even after an error, so the file always reflects the current active
+      // configuration.
+      SaveState();
       if(exceptions.Count>0)
       {
         OnExceptionsRaised("Errors while changing configuration", exceptions);
