@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using Microsoft.Win32;
 using Xunit;
@@ -65,6 +66,38 @@ namespace NAst.Tests
         Assert.Equal(enable, key.GetValue("ProxyEnable"));
         Assert.Equal(server, key.GetValue("ProxyServer"));
       }
+    }
+
+    [Fact]
+    public void DefaultPrinterSetsTheNamedPrinterAndRestoresTheOldOne()
+    {
+      string printers = PrinterList("*Office Laser", "Home \"Ink\" \\ Jet");
+      Start(Config("<DefaultPrinter printerName='home \"ink\" \\ jet'/>"));
+      Assert.Empty(Errors);
+      Assert.Equal(new[] { "Office Laser", "*Home \"Ink\" \\ Jet" }, File.ReadAllLines(printers));
+
+      NAst.Common.NetworkAwareAssistant.Change(null);
+      Assert.Equal(new[] { "*Office Laser", "Home \"Ink\" \\ Jet" }, File.ReadAllLines(printers));
+    }
+
+    [Fact]
+    public void DefaultPrinterReportsAnUnknownPrinter()
+    {
+      string printers = PrinterList("*Office Laser");
+      Start(Config("<DefaultPrinter printerName=\"Nowhere\"/>"));
+      Assert.Equal("Can't find a printer named Nowhere", Errors.Single().Exceptions.Single().Message);
+      Assert.Equal(new[] { "*Office Laser" }, File.ReadAllLines(printers));
+    }
+
+    /// <summary>
+    /// The printers that the WMI stand-in serves, the default marked with '*'.
+    /// </summary>
+    string PrinterList(params string[] lines)
+    {
+      string printers = Path.Combine(Root, "printers.txt");
+      File.WriteAllLines(printers, lines);
+      Environment.SetEnvironmentVariable("WIN32_PRINTERS", printers);
+      return printers;
     }
 
     [Fact]
