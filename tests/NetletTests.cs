@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Xml;
 using Microsoft.Win32;
 using Xunit;
@@ -98,6 +100,56 @@ namespace NAst.Tests
       File.WriteAllLines(printers, lines);
       Environment.SetEnvironmentVariable("WIN32_PRINTERS", printers);
       return printers;
+    }
+
+    [Fact]
+    public void ConnectNetworkDriveMapsTheDriveAndDisconnectUnmapsIt()
+    {
+      string drive = Drive("Z:");
+      Start(Config("<ConnectNetworkDrive localDrive=\"Z:\" remotePath=\"\\\\server\\share\"/>"));
+      Assert.Empty(Errors);
+      Assert.Equal("\\\\server\\share", ReadLink(drive));
+
+      NAst.Common.NetworkAwareAssistant.Change(null);
+      Assert.Null(ReadLink(drive));
+    }
+
+    [Fact]
+    public void ConnectNetworkDriveRemapsADriveInUseAndARestartUnmapsIt()
+    {
+      string drive = Drive("Y:");
+      Directory.CreateDirectory(Path.GetDirectoryName(drive));
+      Assert.Equal(0, symlink("/elsewhere", drive));
+      string netlet = "<ConnectNetworkDrive localDrive=\"Y:\" remotePath=\"/srv/lab\"/>";
+
+      Start(Config(netlet));
+      Assert.Empty(Errors);
+      Assert.Equal("/srv/lab", ReadLink(drive));
+
+      Start(Config(netlet, NotConnected));
+      Assert.Empty(Errors);
+      Assert.Null(ReadLink(drive));
+    }
+
+    /// <summary>
+    /// The mpr.dll stand-in maps a drive as a symbolic link in the folder named by MPR_DRIVES.
+    /// </summary>
+    string Drive(string letter)
+    {
+      Environment.SetEnvironmentVariable("MPR_DRIVES", Path.Combine(Root, "drives"));
+      return Path.Combine(Root, "drives", letter);
+    }
+
+    [DllImport("libc")]
+    static extern int symlink(string target, string path);
+    [DllImport("libc")]
+    static extern int readlink(string path, byte[] buffer, int size);
+
+    static string ReadLink(string path)
+    {
+      byte[] buffer = new byte[4096];
+      int length = readlink(path, buffer, buffer.Length);
+      return length < 0 ? null : Encoding.UTF8.GetString(buffer, 0, length);
     }
 
     [Fact]
