@@ -5,13 +5,17 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Xml;
 using Microsoft.Win32;
+using NAst.Common;
 using Xunit;
 
 namespace NAst.Tests
 {
+  /// <summary>
+  /// Each netlet in a configuration, connected by a start or a change and disconnected by a change
+  /// or by the next start from its saved state.
+  /// </summary>
   public class NetletTests : AssistantFixture
   {
-
     [Fact]
     public void CopyFilesCopiesTheMatchingFilesAndDisconnectRemovesOnlyThem()
     {
@@ -25,7 +29,7 @@ namespace NAst.Tests
       Assert.True(File.Exists(Path.Combine(destination, "a.txt")));
       Assert.False(File.Exists(Path.Combine(destination, "b.log")));
 
-      NAst.Common.NetworkAwareAssistant.Change(null);
+      NetworkAwareAssistant.Change(null);
       Assert.False(File.Exists(Path.Combine(destination, "a.txt")));
       Assert.True(File.Exists(Path.Combine(destination, "mine.txt")));
     }
@@ -44,7 +48,7 @@ namespace NAst.Tests
       Start(Config("<IEProxy proxy=\"proxy.test:8080\" disable=\"yes\"/>"));
       AssertProxy(0, "");
 
-      NAst.Common.NetworkAwareAssistant.Change(null);
+      NetworkAwareAssistant.Change(null);
       AssertProxy(1, "old.test:3128");
     }
 
@@ -78,7 +82,7 @@ namespace NAst.Tests
       Assert.Empty(Errors);
       Assert.Equal(new[] { "Office Laser", "*Home \"Ink\" \\ Jet" }, File.ReadAllLines(printers));
 
-      NAst.Common.NetworkAwareAssistant.Change(null);
+      NetworkAwareAssistant.Change(null);
       Assert.Equal(new[] { "*Office Laser", "Home \"Ink\" \\ Jet" }, File.ReadAllLines(printers));
     }
 
@@ -110,7 +114,7 @@ namespace NAst.Tests
       Assert.Empty(Errors);
       Assert.Equal("\\\\server\\share", ReadLink(drive));
 
-      NAst.Common.NetworkAwareAssistant.Change(null);
+      NetworkAwareAssistant.Change(null);
       Assert.Null(ReadLink(drive));
     }
 
