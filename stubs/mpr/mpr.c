@@ -44,13 +44,14 @@ static int drive_link(const char *drive, char *path, size_t size)
 {
     char folder[PATH_MAX];
     const char *drives = getenv("MPR_DRIVES");
+    const char *home = getenv("HOME");
 
     if (drive == NULL || *drive == '\0' || strchr(drive, '/') != NULL)
         return ERROR_BAD_DEVICE;
     if (drives != NULL && *drives != '\0')
         snprintf(folder, sizeof folder, "%s", drives);
     else
-        snprintf(folder, sizeof folder, "%s/.mpr-drives", getenv("HOME") ? getenv("HOME") : ".");
+        snprintf(folder, sizeof folder, "%s/.mpr-drives", home != NULL ? home : ".");
     if (mkdir(folder, 0700) != 0 && errno != EEXIST)
         return windows_error(errno);
     if ((size_t)snprintf(path, size, "%s/%s", folder, drive) >= size)
