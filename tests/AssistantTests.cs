@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Threading;
 using NAst.Common;
 using Xunit;
@@ -26,6 +27,14 @@ namespace NAst.Tests
     [Fact]
     public void StartConnectsTheFirstConfigurationWhoseTestsPass()
     {
+      // A loaded assembly with a type whose base type's assembly can't be found.
+      AssemblyBuilder missing = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Missing"), AssemblyBuilderAccess.Save, Root);
+      Type parent = missing.DefineDynamicModule("Missing.dll").DefineType("Parent", TypeAttributes.Public).CreateType();
+      AssemblyBuilder broken = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Broken"), AssemblyBuilderAccess.Save, Root);
+      broken.DefineDynamicModule("Broken.dll", "Broken.dll").DefineType("Child", TypeAttributes.Public, parent).CreateType();
+      broken.Save("Broken.dll");
+      Assembly.Load(File.ReadAllBytes(Path.Combine(Root, "Broken.dll")));
+
       Start(Config(CopyTo("away"), NotConnected, "away")
         + Config("<NoSuchNetlet/>" + CopyTo("office"), "<NoSuchTest/><IsConnected value=\"true\"/>", "office")
         + Config(CopyTo("home"), "", "home"),

@@ -19,13 +19,18 @@ namespace NAst.Tests
     [Fact]
     public void CopyFilesCopiesTheMatchingFilesAndDisconnectRemovesOnlyThem()
     {
-      string source = Folder("source"), destination = Folder("destination");
+      string source = Folder("source"), destination = Path.Combine(Root, "destination");
       File.WriteAllText(Path.Combine(source, "a.txt"), "a");
       File.WriteAllText(Path.Combine(source, "b.log"), "b");
-      File.WriteAllText(Path.Combine(destination, "mine.txt"), "m");
       Environment.SetEnvironmentVariable("NAST_SOURCE", source);
 
+      // The folder it created goes; one that someone else makes later is not its own.
       Start(Config("<CopyFiles sourceFolder=\"%NAST_SOURCE%\" destinationFolder=\"" + destination + "\" searchPattern=\"*.txt\"/>"));
+      NetworkAwareAssistant.Change(null);
+      Assert.False(Directory.Exists(destination));
+      File.WriteAllText(Path.Combine(Folder("destination"), "mine.txt"), "m");
+
+      NetworkAwareAssistant.Change(NetworkAwareAssistant.Configurations[0]);
       Assert.True(File.Exists(Path.Combine(destination, "a.txt")));
       Assert.False(File.Exists(Path.Combine(destination, "b.log")));
 

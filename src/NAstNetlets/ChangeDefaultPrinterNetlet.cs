@@ -35,7 +35,9 @@ namespace NAstNetlets
         {
           try
           {
-            newPrinter.InvokeMethod("SetDefaultPrinter", new object[] { });
+            // The method reports a failure by a non-zero return value.
+            if (Convert.ToUInt32(newPrinter.InvokeMethod("SetDefaultPrinter", new object[] { })) != 0)
+              throw new InvalidOperationException();
             // Recorded only after the switch succeeds, so Disconnect restores only what Connect
             // changed.
             this._defaultToRestore = currentDefaultName;
@@ -66,7 +68,8 @@ namespace NAstNetlets
           if(!this._defaultToSet.Equals(currentDefaultName, StringComparison.InvariantCultureIgnoreCase))
             return;
 
-          newPrinter.InvokeMethod("SetDefaultPrinter", new object[] { });
+          if (Convert.ToUInt32(newPrinter.InvokeMethod("SetDefaultPrinter", new object[] { })) != 0)
+            throw new InvalidOperationException();
         }
         catch (Exception)
         {

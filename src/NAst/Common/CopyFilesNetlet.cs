@@ -69,8 +69,9 @@ namespace NAst.Common
         public void Connect()
         {
             // Starts from an empty list so that files from an earlier Connect are not deleted
-            // twice.
+            // twice, and forgets a folder that an earlier Connect created.
             _copiedFiles.Clear();
+            _wasFolderCreationNeeded = false;
 
             try
             {

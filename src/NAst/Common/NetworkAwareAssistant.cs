@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Timers;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace NAst.Common
@@ -40,6 +41,7 @@ namespace NAst.Common
     /// State is loaded before the configurations so the configuration active before a restart can
     /// be disconnected by the first Change.
     /// </summary>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public static void Initialize()
     {
       _confs.Clear();
@@ -47,6 +49,7 @@ namespace NAst.Common
 
       LoadConfig(doc);
 
+      NetworkChange.NetworkAddressChanged -= new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
       NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
 
       Change();
@@ -170,7 +173,17 @@ namespace NAst.Common
       // same Netlet name make Add throw.
       foreach (var ass in AppDomain.CurrentDomain.GetAssemblies())
       {
-        foreach (var type in ass.GetTypes())
+        Type[] types;
+        try
+        {
+          types = ass.GetTypes();
+        }
+        catch (ReflectionTypeLoadException ex)
+        {
+          // Types whose dependencies can't be loaded are skipped; the others are still scanned.
+          types = Array.FindAll(ex.Types, t => t != null);
+        }
+        foreach (var type in types)
         {
           object[] netletInfo = type.GetCustomAttributes(typeof(NetletAttribute), false);
           if (netletInfo != null && netletInfo.Length == 1)
@@ -256,6 +269,7 @@ namespace NAst.Common
       return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NetworkAwareAssistant\\CurrentState.dat");
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private static void Change()
     {
       bool wasChanged = false;
@@ -285,6 +299,7 @@ namespace NAst.Common
     /// Always disconnects the current configuration first, even when it is the same as cfg, then
     /// connects cfg. Passing null only disconnects.
     /// </summary>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public static void Change(NetworkConfiguration cfg)
     {
       List<Exception> exceptions = new List<Exception>();     
@@ -324,8 +339,11 @@ namespace NAst.Common
       OnConfigurationChanged(_currentConfig);
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public static void Terminate()
     {
+      NetworkChange.NetworkAddressChanged -= new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
+      _timerUpdate.Stop();
       _confs.Clear();
     }
   }
