@@ -12,7 +12,7 @@ namespace NAstNetlets
     private string _defaultToRestore;
     #region INetlet Members
 
-    public void Initialize(string stateName, XmlElement config)
+    public void Initialize(string configurationName, XmlElement config)
     {
       if (config == null) throw new ArgumentNullException("config");
       _defaultToSet = config.GetAttribute("printerName");

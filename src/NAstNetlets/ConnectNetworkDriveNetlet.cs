@@ -17,7 +17,7 @@ namespace NAstNetlets
 
     #region INetlet Members
 
-    public void Initialize(string stateName, XmlElement config)
+    public void Initialize(string configurationName, XmlElement config)
     {
       
       _remotePath = config.GetAttribute("remotePath");

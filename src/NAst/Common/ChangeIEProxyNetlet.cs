@@ -22,7 +22,7 @@ namespace NAst.Common
         /// A "disable" value of exactly "yes" or "true" (case-sensitive) clears the proxy, so
         /// Connect turns the proxy off. Any other value leaves the "proxy" attribute in force.
         /// </summary>
-        public void Initialize(string stateName, XmlElement config)
+        public void Initialize(string configurationName, XmlElement config)
         {
             _proxyWhenEnabled = config.GetAttribute("proxy");
             string disable = config.GetAttribute("disable");

@@ -22,7 +22,7 @@ namespace NAst.Common
         public string _searchPattern;
         public bool _wasFolderCreationNeeded;
 
-        public void Initialize(string stateName, XmlElement config)
+        public void Initialize(string configurationName, XmlElement config)
         {
             // Get folder names
             _sourceFolder = config.GetAttribute("sourceFolder");

@@ -14,7 +14,7 @@ namespace NAst.Common
 
         #region INetworkTest Members
 
-        public void Initialize(string stateName, XmlElement config)
+        public void Initialize(string configurationName, XmlElement config)
         {
             // Get dhcp server IP address
             string dhcpServerAddress = config.GetAttribute("address");

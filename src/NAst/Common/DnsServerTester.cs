@@ -14,7 +14,7 @@ namespace NAst.Common
     private IPAddress _dnsServerAddress;
     #region INetworkTest Members
 
-    public void Initialize(string stateName, XmlElement config)
+    public void Initialize(string configurationName, XmlElement config)
     {
       string dnsServerAsStr = config.GetAttribute("address");
       // "address" wins; "value" is read only when "address" is missing or empty.

@@ -13,7 +13,7 @@ namespace NAst.Common
     #region INetworkTest Members
     string _expectedSuffix = "";
     
-    public void Initialize(string stateName, XmlElement config)
+    public void Initialize(string configurationName, XmlElement config)
     {
       // "suffix" wins; "value" is read only when "suffix" is missing or empty.
       _expectedSuffix = config.GetAttribute("suffix");

@@ -11,7 +11,7 @@ namespace NAst.Common
         /// <summary>
         /// config is the XML element that holds the test's settings.
         /// </summary>
-        void Initialize(string stateName, XmlElement config);
+        void Initialize(string configurationName, XmlElement config);
 
         /// <summary>
         /// Returns true when the network condition the test checks for is met.

@@ -17,7 +17,7 @@ namespace NAst.Common
       return NetworkInterface.GetIsNetworkAvailable() == _expectedValue;
     }
 
-    public void Initialize(string stateName, XmlElement config)
+    public void Initialize(string configurationName, XmlElement config)
     {
       string valueAsStr = config.GetAttribute("value");
       if (valueAsStr.Equals("true", StringComparison.InvariantCultureIgnoreCase) ||
