@@ -131,10 +131,10 @@ namespace NAst.Common
 
       foreach (var node in doc.SelectNodes("/Config/NetworkConfiguration"))
       {
-        XmlElement currentConfig = node as XmlElement;
-        NetworkConfiguration currConfig = new NetworkConfiguration(currentConfig.GetAttribute("name"));
-        currConfig.Initialize(currentConfig, allNetletsType, allTestsType);
-        _confs.Add(currConfig);
+        XmlElement elmConfig = node as XmlElement;
+        NetworkConfiguration config = new NetworkConfiguration(elmConfig.GetAttribute("name"));
+        config.Initialize(elmConfig, allNetletsType, allTestsType);
+        _confs.Add(config);
       }
       OnConfigurationLoaded();
     }
@@ -171,12 +171,12 @@ namespace NAst.Common
       }
       // Scans every loaded assembly, including this one, for Netlet attributes; two types with the
       // same Netlet name make Add throw.
-      foreach (var ass in AppDomain.CurrentDomain.GetAssemblies())
+      foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
       {
         Type[] types;
         try
         {
-          types = ass.GetTypes();
+          types = assembly.GetTypes();
         }
         catch (ReflectionTypeLoadException ex)
         {

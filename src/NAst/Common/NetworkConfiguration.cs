@@ -96,17 +96,17 @@ namespace NAst.Common
     /// Each child of Tests is matched by element name to a registered test type; unknown names or
     /// types without a public parameterless constructor are traced and skipped.
     /// </summary>
-    internal void LoadTests(XmlElement elmCurrentConfig, Dictionary<string, Type> allTestType)
+    internal void LoadTests(XmlElement elmCurrentConfig, Dictionary<string, Type> allTestsType)
     {
       foreach (var node in elmCurrentConfig.SelectNodes("Tests/*"))
       {
         if (node is XmlElement)
         {
-          XmlElement elmNetlet = node as XmlElement;
-          string testName = elmNetlet.LocalName;
+          XmlElement elmTest = node as XmlElement;
+          string testName = elmTest.LocalName;
 
           Type testType = null;
-          if (!allTestType.TryGetValue(testName, out testType))
+          if (!allTestsType.TryGetValue(testName, out testType))
           {
             System.Diagnostics.Trace.TraceError("Test type " + testName + " not found!");
             continue;
@@ -119,7 +119,7 @@ namespace NAst.Common
             continue;
           }
           test = cons.Invoke(new object[] { }) as INetworkTest;
-          test.Initialize(this._name, elmNetlet);
+          test.Initialize(this._name, elmTest);
           this.myTests.Add(test);
 
         }
