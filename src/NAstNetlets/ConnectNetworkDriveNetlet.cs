@@ -80,16 +80,13 @@ namespace NAstNetlets
 
     static void ConnectDrive(string drive, string netPath)
     {
-      NetResource netRes;
-      netRes = new NetResource();
+      NetResource netRes = new NetResource();
       // A resource type of 1 asks for a disk resource.
       netRes.dwType = 1;
       netRes.lpLocalName = drive;
       netRes.lpRemoteName = netPath;
-      int result;
-
       // Flag 1 makes the mapping persistent; null credentials use the current user.
-      result = WNetAddConnection2A(ref netRes, null, null, 1);
+      int result = WNetAddConnection2A(ref netRes, null, null, 1);
 
       switch (result)
       {
@@ -114,7 +111,7 @@ namespace NAstNetlets
       int result = WNetCancelConnection2A(disk, 1, true);
       switch (result)
       {
-        case 0: case 2250: break;
+        case ERROR_SUCCESS: case 2250: break;
         default:
           throw new Win32Exception(result);
       }

@@ -20,8 +20,7 @@ namespace NAst.Common
     public void Initialize(string configurationName, XmlElement config)
     {
       string valueAsStr = config.GetAttribute("value");
-      if (valueAsStr.Equals("true", StringComparison.InvariantCultureIgnoreCase) ||
-        valueAsStr.Equals("true", StringComparison.InvariantCultureIgnoreCase))
+      if (valueAsStr.Equals("true", StringComparison.InvariantCultureIgnoreCase))
       {
         _expectedValue = true;
       }

@@ -111,14 +111,13 @@ namespace NAst.Common
             System.Diagnostics.Trace.TraceError("Test type " + testName + " not found!");
             continue;
           }
-          INetworkTest test = null;
           ConstructorInfo cons = testType.GetConstructor(Type.EmptyTypes);
           if (cons == null)
           {
             System.Diagnostics.Trace.TraceError("No public constructor with no parameters for test " + testName);
             continue;
           }
-          test = cons.Invoke(new object[] { }) as INetworkTest;
+          INetworkTest test = cons.Invoke(new object[] { }) as INetworkTest;
           test.Initialize(this._name, elmTest);
           this.myTests.Add(test);
 
@@ -157,15 +156,13 @@ namespace NAst.Common
         System.Diagnostics.Trace.TraceError("Netlet type " + netletName + " not found!");
         return null;
       }
-      INetlet n = null;
       ConstructorInfo cons = netletType.GetConstructor(Type.EmptyTypes);
       if (cons == null)
       {
         System.Diagnostics.Trace.TraceError("No public constructor with no parameters for netlet " + netletName);
         return null;
       }
-      n = cons.Invoke(new object[] { }) as INetlet;
-      return n;
+      return cons.Invoke(new object[] { }) as INetlet;
     }
 
     /// <summary>
